@@ -43,16 +43,18 @@ namespace Texto2FondoPDF
 
                 // Appending with StreamWriter already creates a missing file, so this block only
                 // touches it early.
+                // Every open shares the file for reading and writing, so concurrent runs can
+                // append to it at the same moment.
                 if (!File.Exists(pathDebug))
                 {
-                    StreamWriter strw = new StreamWriter(pathDebug, true);//El archivo log se crea 
+                    StreamWriter strw = new StreamWriter(new FileStream(pathDebug, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));//El archivo log se crea 
                     strw.Close();
                 }
 
                 // The ff part is hundredths of a second, so lines written within the same
                 // hundredth share a timestamp.
                 String fecha = dt.ToString("yyyy/MM/dd HH:mm:ss:ff");
-                StreamWriter escritor = new StreamWriter(pathDebug, true);
+                using StreamWriter escritor = new StreamWriter(new FileStream(pathDebug, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
                 escritor.WriteLine(fecha + " PID:" + process.Id.ToString() + " -> " + mensaje);
                 escritor.Close();
             }
@@ -69,12 +71,12 @@ namespace Texto2FondoPDF
 
                 if (!File.Exists(pathLogs))
                 {
-                    StreamWriter strw = new StreamWriter(pathLogs, true);//El archivo log se crea 
+                    StreamWriter strw = new StreamWriter(new FileStream(pathLogs, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));//El archivo log se crea 
                     strw.Close();
                 }
 
                 String fecha2 = dt.ToString("yyyy/MM/dd HH:mm:ss:ff");
-                StreamWriter escritor = new StreamWriter(pathLogs, true);
+                using StreamWriter escritor = new StreamWriter(new FileStream(pathLogs, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
                 escritor.WriteLine(fecha2 + " PID:" + process.Id.ToString() + " -> " + mensaje);
                 escritor.Close();
             }
