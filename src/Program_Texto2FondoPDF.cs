@@ -33,6 +33,7 @@ namespace Texto2FondoPDF
             string texto = null;
             string archivo_ruta = null;
             string Ruta_Archivo_Resp = null;
+            bool original_eliminado = false;
 
             try
             {
@@ -280,10 +281,12 @@ namespace Texto2FondoPDF
                 }catch(Exception e)
                 {
                     // Failure while stamping removes the partial temporary file, reports RS -1 and
-                    // stops; the finally block still runs before the process exits.
+                    // stops; the stream is closed first so the file can be deleted, as the finally
+                    // block does not run after Environment.Exit.
                     Log.debug("Texto2FondoPDF " + e.ToString(), debug, "SI");
                     WriteXML_Result(Ruta_Archivo_Resp, "-1", e.ToString());
                     Log.debug("Se procede a eliminar el documento temporal: " + Ruta_Temporal + ".", debug, "SI");
+                    if (fs != null)fs.Close();
                     File.Delete(Ruta_Temporal);
                     Log.debug("El documento: " + Ruta_Temporal + " se elimino correctamente.", debug, "SI");
                     Environment.Exit(0);
@@ -313,6 +316,7 @@ namespace Texto2FondoPDF
                     Environment.Exit(0);
                 }
 
+                original_eliminado = true;
                 File.Move(Ruta_Temporal, pdf);//Se sustituye el documento original por el documento marcado.
 
                 respuesta = "El documento " + pdf + " fue marcado con exito.";
@@ -332,8 +336,9 @@ namespace Texto2FondoPDF
                 Log.debug(e.ToString(), "NO", "SI");
 
                 // Ruta_Temporal may still be null here; File.Exists returns false for null, so the
-                // delete is skipped.
-                if (File.Exists(Ruta_Temporal))
+                // delete is skipped. It is also kept when the original was already deleted, as it
+                // is then the only full copy of the document.
+                if (File.Exists(Ruta_Temporal) && !original_eliminado)
                 {
                     File.Delete(Ruta_Temporal);
                 }
@@ -348,8 +353,8 @@ namespace Texto2FondoPDF
 
         /// <summary>
         /// Sets opacity, fill colour, font and scaling, then writes one line of text in the open
-        /// text block. Errors are logged and reported as RS -1 but not rethrown, so the caller
-        /// keeps going with the other pages.
+        /// text block. Errors are logged, reported as RS -1 and rethrown, so the caller stops and
+        /// the original PDF is kept.
         /// </summary>
         public static void WriteTextToDocument(BaseFont bf, iTextSharp.text.Rectangle tamPagina, iTextSharp.text.pdf.PdfContentByte over, PdfGState gs, string texto, int Tam_letra, int R, int G, int B, int Ancho_Letra, String debug, string Nombre_Arch_Resp, float X, float Y, float Angulo)
         {
@@ -397,6 +402,7 @@ namespace Texto2FondoPDF
             {
                 Log.debug(e.ToString(),debug,"SI");
                 WriteXML_Result(Nombre_Arch_Resp, "-1", e.ToString());
+                throw;
             }
         }//Fin del metodo WriteTextToDocument
 

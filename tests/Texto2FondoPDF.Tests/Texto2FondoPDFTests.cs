@@ -113,14 +113,16 @@ namespace Texto2FondoPDF.Tests
                     Assert.Contains(lineas, l => l.EndsWith("La pagina #" + i + " ha sido marcada exitosamente."));
         }
 
-        [Fact]
-        public void TipografiaDesconocida_RespondeErrorYDejaElPdf()
+        [Theory]
+        [InlineData("Helvetica", "NoExiste", "NoExiste")]
+        [InlineData("<Tamanio>40<", "<Tamanio>0<", "Font size too small")]
+        public void ErrorAlMarcar_RespondeErrorYDejaElPdf(string de, string a, string mensaje)
         {
-            int pid = Ejecutar(Config("Helvetica", "NoExiste"), pdf, "CONFIDENCIAL");
+            int pid = Ejecutar(Config(de, a), pdf, "CONFIDENCIAL");
 
             (string rs, string error) = LeerRespuesta(Respuesta);
             Assert.Equal("-1", rs);
-            Assert.Contains("NoExiste", error);
+            Assert.Contains(mensaje, error);
             Assert.Equal(original, File.ReadAllBytes(pdf));
             Assert.Empty(Directory.GetFiles(Path.Combine(Carpeta, "Temporales"), "*_id-" + pid + ".pdf"));
         }
