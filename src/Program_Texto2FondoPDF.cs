@@ -172,14 +172,14 @@ namespace Texto2FondoPDF
 
                 //--------------------------------------------- Lectura del archivo de configuracion ------------------------------------------
 
-                XmlReaderSettings OS = new XmlReaderSettings();
+                XmlReaderSettings settings_configuracion = new XmlReaderSettings();
 
                 // Comments and whitespace are skipped so InnerXml of each setting holds only its
                 // value.
-                OS.IgnoreComments = true;
-                OS.IgnoreWhitespace = true;
+                settings_configuracion.IgnoreComments = true;
+                settings_configuracion.IgnoreWhitespace = true;
 
-                var reader_configuracion = XmlReader.Create(args[0], OS);//Se crea un objeto xmlReader con las configuraciones para que ignore los espacios en blanco y los comentarios.
+                var reader_configuracion = XmlReader.Create(args[0], settings_configuracion);//Se crea un objeto xmlReader con las configuraciones para que ignore los espacios en blanco y los comentarios.
                 XmlDocument XmlDoc_configuracion = new XmlDocument();
                 XmlDoc_configuracion.Load(reader_configuracion);
 
@@ -218,22 +218,22 @@ namespace Texto2FondoPDF
                 numero_modif = "_" + dt.ToString("yyyy-MM-dd_HH-mm-ss-");
                 Process process = Process.GetCurrentProcess();
 
-                string filename = Directory.GetCurrentDirectory() + "/" + "Temporales";
+                string carpeta_temporal = Directory.GetCurrentDirectory() + "/" + "Temporales";
 
                 Log.debug("Se valida la existencia de la carpeta temporal.", debug, "NO");
 
-                if (!Directory.Exists(filename))
+                if (!Directory.Exists(carpeta_temporal))
                 {
                     Log.debug("La carpeta temporal no existe, se procedera con su creacion.", debug, "NO");
-                    System.IO.Directory.CreateDirectory(filename);
+                    System.IO.Directory.CreateDirectory(carpeta_temporal);
                     Log.debug("La carpeta Temporal ha sido generada correctamente.", debug, "NO");
                 }
 
                 // Temporary copy is written under Temporales in the working directory and later
                 // moved over the original.
-                Ruta_Temporal = filename + "/" + numero_modif + "_id-" + process.Id.ToString() + ".pdf";
+                Ruta_Temporal = carpeta_temporal + "/" + numero_modif + "_id-" + process.Id.ToString() + ".pdf";
 
-                Log.debug("Se genera el nombre del archivo temporal: " + numero_modif + "_id-" + process.Id.ToString() + ".pdf en la ruta: " + filename + ".", debug, "NO");
+                Log.debug("Se genera el nombre del archivo temporal: " + numero_modif + "_id-" + process.Id.ToString() + ".pdf en la ruta: " + carpeta_temporal + ".", debug, "NO");
 
                 PdfReader reader = new PdfReader(pdf);
                 FileStream fs = null;
