@@ -254,7 +254,7 @@ namespace Texto2FondoPDF
 
                     // The Tipografia value is passed straight to iTextSharp as the font name or
                     // file, encoded as Cp1252 and embedded.
-                    BaseFont bf = BaseFont.CreateFont(tipografia, "Cp1252", BaseFont.EMBEDDED);
+                    BaseFont bf = BaseFont.CreateFont(tipografia, BaseFont.CP1252, BaseFont.EMBEDDED);
 
                     PdfGState gs = new PdfGState();
                     gs.FillOpacity = Opacidad;
@@ -385,7 +385,7 @@ namespace Texto2FondoPDF
                     over.SetHorizontalScaling(numero);
                     // The negative angle slopes the text downward from the top-left start point at
                     // (30, height - 60).
-                    double alpha = -1 * Math.Atan((float)(tamPagina.Height - 60) / (tamPagina.Width - 60));//Angulo de inclinacion de la marca de agua en modo diagonal.
+                    double alpha = -1 * Math.Atan((tamPagina.Height - 60) / (tamPagina.Width - 60));//Angulo de inclinacion de la marca de agua en modo diagonal.
                     over.SetTextMatrix((float)Math.Cos(alpha), (float)Math.Sin(alpha), (float)(-1 * Math.Sin(alpha)), (float)Math.Cos(alpha), 30, tamPagina.Height - 60);//Posicion de la marca de agua en modo diagonal.
                     over.ShowText(texto);//Se escribe el texto en el documento.
                 }
